@@ -23,7 +23,7 @@ public sealed class DeliveryException : Exception
 public sealed class DeliveryClient : IDisposable
 {
     static readonly HashSet<string> KnownErrors = new() { "invalid_request", "unauthorized", "forbidden", "revision_conflict", "request_too_large", "queue_capacity", "rate_limit", "storage_unavailable", "https_required" };
-    readonly HttpClient http; readonly InstallationClient authorization;
+    readonly HttpClient http; readonly InstallationClient? authorization;
     public Uri Endpoint { get; }
     public static Uri ValidateEndpoint(string text)
     {

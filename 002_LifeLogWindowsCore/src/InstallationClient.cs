@@ -68,7 +68,7 @@ public sealed class InstallationClient : IDisposable
             // Every new session, from refresh or challenge, must name this installation's key id
             // as a client with a device, carry two 64-character hex tokens and expire within 16
             // minutes; for example, an access expiry 20 minutes ahead is rejected.
-            if (next.Installation.InstallationId != keys.Id || next.Installation.Kind != InstallationKind.Client
+            if (next.Installation.InstallationId != keys.Id || next.Installation.Kind != DeviceKind.Windows
                 || next.Installation.DeviceId == Guid.Empty || next.AccessToken.Length != 64 || next.RefreshToken.Length != 64
                 || !next.AccessToken.All(Uri.IsHexDigit) || !next.RefreshToken.All(Uri.IsHexDigit)
                 || next.AccessExpiresAt <= DateTimeOffset.UtcNow || next.AccessExpiresAt > DateTimeOffset.UtcNow.AddMinutes(16)
@@ -102,7 +102,7 @@ public sealed class InstallationClient : IDisposable
         try
         {
             if (session is null || identity.InstallationId != session.Installation.InstallationId
-                || identity.DeviceId != session.Installation.DeviceId || identity.Kind != InstallationKind.Client
+                || identity.DeviceId != session.Installation.DeviceId || identity.Kind != DeviceKind.Windows
                 || session.Installation.UserId is { } owner && identity.UserId != owner)
                 throw new InvalidDataException(UiText.Get("OwnerChanged"));
             var updated = session with { Installation = identity };
