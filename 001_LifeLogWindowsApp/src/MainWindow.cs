@@ -207,7 +207,7 @@ public partial class MainWindow : Window
         // any phase not listed starts a new check.
         switch (updates.State.Phase)
         {
-            case UpdatePhase.ReadyToInstall:
+            case UpdatePhase.ReadyToRestart:
                 if (UpdateRestartRequested is { } restart)
                 {
                     // Restart is left to the subscriber; with none attached the button does
@@ -218,7 +218,7 @@ public partial class MainWindow : Window
             case UpdatePhase.Downloading:
                 updates.CancelDownload();
                 break;
-            case UpdatePhase.UpdateAvailable or UpdatePhase.DownloadCanceled or UpdatePhase.Failed:
+            case UpdatePhase.Available or UpdatePhase.Cancelled or UpdatePhase.DownloadFailed:
                 await updates.Download();
                 break;
             default:
