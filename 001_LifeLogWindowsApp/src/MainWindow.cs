@@ -129,6 +129,27 @@ public partial class MainWindow : Window
             Notify("SaveFailed", true);
         }
     }
+    private void SavePreferencesClick(object sender, RoutedEventArgs e)
+    {
+        // The threshold must be a whole number of seconds; anything else is flagged and nothing is
+        // saved.
+        if (!int.TryParse(ViewModel.MinimumActivitySeconds, System.Globalization.NumberStyles.None, null, out var seconds))
+        {
+            ViewModel.InvalidThreshold = true;
+            return;
+        }
+        try
+        {
+            runtime.SetPreferences(seconds, ViewModel.KeepFullScreenVideo, ViewModel.StrictVideoDetection);
+            ViewModel.MinimumActivitySeconds = seconds.ToString();
+            ViewModel.PreferencesSaved(runtime.Settings);
+            Notify("PreferencesSaved");
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            Notify("SaveFailed", true);
+        }
+    }
     private void StartupChanged(object sender, RoutedEventArgs e)
     {
         try
