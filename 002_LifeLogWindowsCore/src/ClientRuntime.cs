@@ -222,7 +222,7 @@ public sealed class ClientRuntime : IDisposable
             }
             List<ActivityEvent> pending;
             lock (gate) pending = Query("WHERE blocked = 0 AND acked = revision AND delivery = 0").Select(row => row.Event).ToList();
-            if (pending.Count > 0) Receive(await delivery.Status(pending));
+            foreach (var batch in pending.Chunk(100)) Receive(await delivery.Status(batch));
             var device = await delivery.Identity();
             (serverAvailable, phone, phoneLastSeen) = (true, device.Phone, device.PhoneLastSeen);
             serverStatus = UiText.Message("ServerOnline", installation.Endpoint.Authority);
