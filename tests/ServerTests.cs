@@ -70,6 +70,24 @@ public class ServerTests : IDisposable
     }
 
     [Fact]
+    public async Task DeliveryThroughTheInstallationKeepsServerCodesAndTheSizeLimit()
+    {
+        await using var stub = await Stub.Start();
+        var id = Guid.NewGuid();
+        using (var first = new InstallationClient(stub.Address, "test", store))
+            await new DeliveryClient(first).Upload([new(id, 2, ActivityState.Normal, "Editor", null, start, start, false)]);
+        // A rejected token is renewed and the request sent again.
+        store.Session = store.Session! with { AccessToken = new string('a', 64) };
+        using var installation = new InstallationClient(stub.Address, "test", store);
+        using var client = new DeliveryClient(installation);
+        var refused = await Assert.ThrowsAsync<DeliveryException>(() => client.Upload([new(id, 1, ActivityState.Normal, "Editor", null, start, start, false)]));
+        Assert.Equal("revision_conflict", refused.Code);
+        stub.Requests.Clear();
+        await Assert.ThrowsAsync<InvalidDataException>(() => client.Upload([new(id, 3, ActivityState.Normal, new string('x', 300_000), null, start, start, false)]));
+        Assert.Empty(stub.Requests);
+    }
+
+    [Fact]
     public async Task AnUnreachableServerLeavesThePhoneUnavailable()
     {
         using var runtime = new ClientRuntime(folder.Path, "http://127.0.0.1:9/", store);

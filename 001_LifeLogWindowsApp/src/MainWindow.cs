@@ -123,9 +123,9 @@ public partial class MainWindow : Window
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
-            // Puts the combo back to the stored language; the equality check above stops this from
-            // saving again.
-            ViewModel.Language = runtime.Settings.Language;
+            // Puts the combo back to the stored language, or the system choice as at start; the
+            // equality check above stops a stored one from saving again.
+            ViewModel.Language = runtime.Settings.Language is "ru" or "en" ? runtime.Settings.Language : "system";
             Notify("SaveFailed", true);
         }
     }

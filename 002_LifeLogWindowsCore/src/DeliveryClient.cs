@@ -44,8 +44,8 @@ public sealed class DeliveryClient : IDisposable
         http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", token);
     }
     /// <summary>
-    /// The placeholder token only passes validation; every Send is routed through the installation
-    /// client, so this HttpClient is never used.
+    /// The placeholder token only passes validation; each request carries the installation client's
+    /// session token instead.
     /// </summary>
     public DeliveryClient(InstallationClient authorization) : this(authorization.Endpoint.AbsoluteUri, new string('0', 64)) => this.authorization = authorization;
     public Task<DeviceIdentity> Identity(CancellationToken cancellation = default) => Send<DeviceIdentity>(HttpMethod.Get, "v1/devices/me", null, cancellation);
@@ -67,10 +67,12 @@ public sealed class DeliveryClient : IDisposable
         // pairs; duplicate sent events count once. Status checks allow pairs that were not sent.
         if (result == null || result.Count != expected.Count || result.Any(r => r == null) || result.Select(r => (r.EventId, r.Revision)).Distinct().Count() != result.Count || result.Any(r => !allowUnknown && !expected.Contains((r.EventId, r.Revision)))) throw new InvalidDataException(UiText.Get("ReceiptMismatch"));
     }
-    async Task<T> Send<T>(HttpMethod method, string route, object? body, CancellationToken cancellation)
+    async Task<T> Send<T>(HttpMethod method, string route, object? body, CancellationToken cancellation, string? rejected = null)
     {
-        if (authorization is not null) return await authorization.Send<T>(method, route, body, cancellation);
+        // A rejected session token is renewed and the request is tried once more.
+        var token = authorization is null ? null : (await authorization.EnsureSession(cancellation, rejected)).AccessToken;
         using var request = new HttpRequestMessage(method, route);
+        if (token is not null) request.Headers.Authorization = new("Bearer", token);
         if (body is not null)
         {
             var bytes = JsonSerializer.SerializeToUtf8Bytes(body, Wire.Json);
@@ -79,6 +81,7 @@ public sealed class DeliveryClient : IDisposable
             request.Content = new ByteArrayContent(bytes); request.Content.Headers.ContentType = new("application/json");
         }
         using var response = await http.SendAsync(request, cancellation);
+        if (response.StatusCode == HttpStatusCode.Unauthorized && token is not null && rejected is null) return await Send<T>(method, route, body, cancellation, token);
         if (!response.IsSuccessStatusCode)
         {
             string code = "http_" + (int)response.StatusCode;
