@@ -48,7 +48,7 @@ public sealed class IconGeometryConverter : IValueConverter
         return g;
     }
 
-    // 알 수 없는 키는 Monitor로 폴백.
+    // An unknown key falls back to Monitor.
     public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         Icons.GetValueOrDefault(value as string ?? "", Icons["Monitor"]);
 
